@@ -147,7 +147,7 @@ namespace App.Licensing
         /// DTDs are refused and there is no resolver, so no entities are expanded and no outside
         /// resources are fetched. Documents over 65536 characters are rejected.
         /// </summary>
-        private static XDocument ParseXmlStrict(byte[] bytes)
+        internal static XDocument ParseXmlStrict(byte[] bytes)
         {
             XmlReaderSettings settings = new XmlReaderSettings();
             settings.DtdProcessing = DtdProcessing.Prohibit;
