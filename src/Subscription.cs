@@ -752,31 +752,31 @@ namespace App.Licensing
             using (RSACryptoServiceProvider signingKey = new RSACryptoServiceProvider(2048))
             {
                 LicenseClient noLicenseClient;
-                string lk;
+                string nonce;
                 long now;
                 string payloadXml;
                 byte[] payloadBytes;
                 string signed;
-                LicensePipe server2;
+                LicensePipe server;
 
                 signingKey.PersistKeyInCsp = false;
                 // Uses the public half of a throwaway 2048-bit key, so the payload signed below
                 // passes verification; the constructor still needs the machine registry value.
                 noLicenseClient = new LicenseClient(noLicenseBase, signingKey.ToXmlString(false));
-                lk = new string('a', 64);
+                nonce = new string('a', 64);
                 now = LicenseClient.UnixNow();
                 // The payload names this client's fingerprint and a 64-character nonce, issued
                 // now, to refresh after 120 seconds and to expire after an hour, within the limits
                 // ParseLicense enforces.
-                payloadXml = StringTable.ResourceString231() + Guid.NewGuid() + StringTable.ResourceString232() + noLicenseClient.GetFingerprint + StringTable.ResourceString233() + lk + StringTable.ResourceString234() + now + StringTable.ResourceString235() + (now + 120) + StringTable.ResourceString236() + (now + 60 * 60) + StringTable.ResourceString237();
+                payloadXml = StringTable.ResourceString231() + Guid.NewGuid() + StringTable.ResourceString232() + noLicenseClient.GetFingerprint + StringTable.ResourceString233() + nonce + StringTable.ResourceString234() + now + StringTable.ResourceString235() + (now + 120) + StringTable.ResourceString236() + (now + 60 * 60) + StringTable.ResourceString237();
                 payloadBytes = Encoding.UTF8.GetBytes(payloadXml);
                 signed = StringTable.ResourceString238() + Convert.ToBase64String(payloadBytes) + StringTable.ResourceString239() + Convert.ToBase64String(signingKey.SignData(payloadBytes, CryptoConfig.MapNameToOID(StringTable.ResourceString39()))) + StringTable.ResourceString240();
                 CachedResponse token = new CachedResponse();
                 token.Payload = Encoding.UTF8.GetBytes(signed);
-                token.Nonce = lk;
+                token.Nonce = nonce;
                 // The anonymous method captures the token variable itself, so setting it to null
                 // later changes what the pipe serves.
-                server2 = new LicensePipe(noLicenseBase, delegate { return token; });
+                server = new LicensePipe(noLicenseBase, delegate { return token; });
                 try
                 {
                     if (!TryReceiveLicense(noLicenseBase, noLicenseClient))
@@ -793,7 +793,7 @@ namespace App.Licensing
                 }
                 finally
                 {
-                    if (server2 != null) { server2.Dispose(); }
+                    if (server != null) { server.Dispose(); }
                 }
             }
         }
@@ -819,20 +819,20 @@ namespace App.Licensing
     {
         private readonly Form form;
         private readonly NotifyIcon tray;
-        private readonly ContextMenuStrip mini;
+        private readonly ContextMenuStrip trayMenu;
         private bool disposed;
         internal TrayController(Form form)
         {
             this.form = form;
-            mini = new ContextMenuStrip();
+            trayMenu = new ContextMenuStrip();
             // One item brings the window back; the other closes the form, which also disposes this
             // controller through OnClosed.
-            mini.Items.Add(StringTable.ResourceString244(), null, delegate { ShowMainWindow(); });
-            mini.Items.Add(StringTable.ResourceString245(), null, delegate { form.Close(); });
+            trayMenu.Items.Add(StringTable.ResourceString244(), null, delegate { ShowMainWindow(); });
+            trayMenu.Items.Add(StringTable.ResourceString245(), null, delegate { form.Close(); });
             tray = new NotifyIcon();
             tray.Icon = form.Icon;
             tray.Text = StringTable.ResourceString246();
-            tray.ContextMenuStrip = mini;
+            tray.ContextMenuStrip = trayMenu;
             // The icon stays hidden until the window is minimized.
             tray.Visible = false;
             tray.DoubleClick += delegate { ShowMainWindow(); };
@@ -882,7 +882,7 @@ namespace App.Licensing
             // Hides the icon before disposing it, so it leaves the notification area at once.
             tray.Visible = false;
             tray.Dispose();
-            mini.Dispose();
+            trayMenu.Dispose();
         }
     }
 }
