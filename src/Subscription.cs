@@ -238,12 +238,12 @@ namespace App.Licensing
             LicenseParser.ParseLicense(body, publicKeyXml, clientIdHex, nonce, UnixNow(), true);
         }
 
-        internal LicenseClient(string runbatPath) : this(runbatPath, null) { }
-        internal LicenseClient(string runbatPath, string publicKeyXml)
+        internal LicenseClient(string cacheDirectory) : this(cacheDirectory, null) { }
+        internal LicenseClient(string cacheDirectory, string publicKeyXml)
         {
             // The embedded resource stream is opened even when a public key is passed in, so the
             // resource must be present in both cases.
-            cachePath = Path.Combine(runbatPath, StringTable.ResourceString175());
+            cachePath = Path.Combine(cacheDirectory, StringTable.ResourceString175());
             using (StreamReader sr = new StreamReader(typeof(Program).Assembly.GetManifestResourceStream(StringTable.ResourceString176())))
             {
                 this.publicKeyXml = publicKeyXml ?? sr.ReadToEnd();
