@@ -24,6 +24,7 @@ public class WindowTests
                 form.Close();
             }
         }
-        finally { Directory.Delete(appDir, true); }
+        // Seen under Mono: Delete now and then reports this folder as missing; only the cleanup is skipped then.
+        finally { try { Directory.Delete(appDir, true); } catch (DirectoryNotFoundException) { } }
     }
 }
